@@ -58,9 +58,10 @@ namespace Zephyr
 
 			foreach (string line in File.ReadAllLines(path))
 			{
-				if (line.Trim().Length > 0)
+				string strategy = line.Trim();
+				if (strategy.Length > 0)
 				{
-					strategies.Add(line.Trim());
+					strategies.Add(strategy);
 				}
 			}
 
